@@ -443,7 +443,7 @@ namespace EvtaTra
         {
             try
             {
-                string root = Path.GetFullPath(baseFolder).TrimEnd('\\') + "\\";
+                string root = Path.GetFullPath(baseFolder.TrimEnd('\\') + "\\");
                 string full = Path.GetFullPath(root + relativePath);
                 return full.Length > root.Length && full.StartsWith(root, StringComparison.OrdinalIgnoreCase);
             }
