@@ -64,7 +64,7 @@ namespace EvtaTra
             this.MaximizeBox = false;
             this.MinimizeBox = false;
             this.Name = "MessageForm";
-            this.StartPosition = System.Windows.Forms.FormStartPosition.CenterParent;
+            this.StartPosition = System.Windows.Forms.FormStartPosition.CenterScreen;
             this.ResumeLayout(false);
             this.PerformLayout();
 
