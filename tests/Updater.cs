@@ -25,7 +25,7 @@ namespace EvtaTra.Tests
         private readonly Thread thread;
 
         /// <summary>
-        /// 恢复配置与语言，删除上次留下的文件，再启动程序并等它加载完
+        /// 恢复配置与语言，删除上次的日志，再像 Main 一样启动程序
         /// </summary>
         public Updater(string language = "English", Action<string> prepare = null)
         {
@@ -64,7 +64,7 @@ namespace EvtaTra.Tests
         }
 
         /// <summary>
-        /// 已加载的窗体（Mono 在 Load 之后才把窗体加入 OpenForms）
+        /// 打开着的窗体，不算 before 中的
         /// </summary>
         public static Form OpenForm(string typeName, Form[] before = null)
         {
