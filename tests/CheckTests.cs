@@ -29,7 +29,7 @@ namespace EvtaTra.Tests
         [Fact]
         public void TheSameVersionServedKeepsTheButtonsDisabled()
         {
-            using (Updater u = new Updater(prepare: dir => Updater.Config("nowVersion", "V1.0.1")))
+            using (Updater u = new Updater(prepare: () => Updater.Config("nowVersion", "V1.0.1")))
             {
                 u.WaitState("State: This is already the newest version.");
                 Assert.False(u.Enabled("update"));
@@ -40,7 +40,7 @@ namespace EvtaTra.Tests
         [Fact]
         public void NoServerListeningShowsThatItCannotBeReached()
         {
-            using (Updater u = new Updater(prepare: dir => Updater.Config("ipAddress", Updater.Encode("ftp://127.0.0.1:" + (FtpServer.Port + 1)))))
+            using (Updater u = new Updater(prepare: () => Updater.Config("ipAddress", Updater.Encode("ftp://127.0.0.1:" + (FtpServer.Port + 1)))))
                 u.WaitState("State: The update server cannot be reached!");
         }
 

@@ -25,7 +25,7 @@ namespace EvtaTra.Tests
         [Fact]
         public void AConfigurationThatCannotBeParsedShowsItsState()
         {
-            using (Updater u = new Updater(prepare: dir => File.WriteAllText(Path.Combine(dir, "UpdaterConfig.xml"), "<config><nowVersion>")))
+            using (Updater u = new Updater(prepare: () => File.WriteAllText(Path.Combine(Updater.Dir, "UpdaterConfig.xml"), "<config><nowVersion>")))
                 u.WaitState("State: The configuration file could not be read!");
         }
     }

@@ -29,7 +29,7 @@ namespace EvtaTra.Tests
                 FtpServer.Entry("file", "old.txt", "update") + FtpServer.Entry("file", "gone.txt", "update") + FtpServer.Entry("folder", "plugins", "update"),
                 FtpServer.Entry("file", "docs\\new.txt", "update") + FtpServer.Entry("file", "gone.txt", "delete") + FtpServer.Entry("file", "..\\escape.txt", "update")
             }, "old.txt", "docs\\new.txt");
-            using (Updater u = new Updater(prepare: dir =>
+            using (Updater u = new Updater(prepare: () =>
             {
                 File.WriteAllText(At("old.txt"), "old");
                 File.WriteAllText(At("gone.txt"), "gone");
@@ -56,7 +56,7 @@ namespace EvtaTra.Tests
         public void AFailedCopyRestoresTheBackedUpFiles()
         {
             FtpServer.Serve("V1.0.1", "100,101", new[] { FtpServer.Entry("file", "sub\\kept.txt", "update") + FtpServer.Entry("file", "blocked.txt", "update") }, "sub\\kept.txt", "blocked.txt");
-            using (Updater u = new Updater(prepare: dir =>
+            using (Updater u = new Updater(prepare: () =>
             {
                 Directory.CreateDirectory(At("sub"));
                 File.WriteAllText(At("sub/kept.txt"), "old");
@@ -75,7 +75,7 @@ namespace EvtaTra.Tests
         public void YesOnTheQuestionStartsTheMainProgramAndCloses()
         {
             FtpServer.Serve("V1.0.1", "100,101", new[] { FtpServer.Entry("file", "a.txt", "update") }, "a.txt");
-            using (Updater u = new Updater(prepare: dir =>
+            using (Updater u = new Updater(prepare: () =>
             {
                 Updater.Config("mainProgramName", "main.sh");
                 File.Delete(At("started.txt"));

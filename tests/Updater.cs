@@ -27,13 +27,13 @@ namespace EvtaTra.Tests
         /// <summary>
         /// 恢复配置与语言，删除上次的日志，再像 Main 一样启动程序
         /// </summary>
-        public Updater(string language = "English", Action<string> prepare = null)
+        public Updater(string language = "English", Action prepare = null)
         {
             File.Copy(Path.Combine(Dir, "original", "UpdaterConfig.xml"), Path.Combine(Dir, "UpdaterConfig.xml"), true);
             File.WriteAllText(Path.Combine(Dir, "Language.ini"), "[Language]\nlanguage=" + language + "\n");
             File.Delete(Path.Combine(Dir, "updateLog.log"));
             Config("ipAddress", Encode("ftp://127.0.0.1:" + FtpServer.Port));
-            prepare?.Invoke(Dir);
+            prepare?.Invoke();
             Form[] before = Application.OpenForms.Cast<Form>().ToArray();
             thread = new Thread(() => typeof(FileUpdateForm).Assembly.EntryPoint.Invoke(null, null));
             thread.SetApartmentState(ApartmentState.STA);
