@@ -120,6 +120,7 @@ namespace EvtaTra
             }
             catch (Exception)
             {
+                throw;
             }
         }
 
@@ -141,12 +142,17 @@ namespace EvtaTra
                 //分析指令集文件路径(给List集合添加节点)
                 string[] arrBb = allBb.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
                 bool pdcz;
+                int cs = 0;     //当前文件连续失败的次数，失败3次则放弃更新
                 sb.Append("[msg]: Begin to download 'fileOperate.xml'!\r\n");
                 //循环下载所有有用的指令集文件
                 for (int i = 0; i < arrBb.Length; i++)
                 {
                     if (int.Parse(arrBb[i]) > dq)
-                        if (!download(filepacketNameTemp1 + "\\" + pzwj + arrBb[i] + ".xml", ftpAddress + "//" + sharedFile + "//" + pzwj + arrBb[i] + ".xml"))
+                        if (download(filepacketNameTemp1 + "\\" + pzwj + arrBb[i] + ".xml", ftpAddress + "//" + sharedFile + "//" + pzwj + arrBb[i] + ".xml"))
+                            cs = 0;
+                        else if (++cs == 3)
+                            throw new IOException("Download '" + pzwj + arrBb[i] + ".xml' failed!");
+                        else
                             i--;
                 }
                 sb.Append("[msg]: Download 'fileOperate.xml' successfully!\r\n");
@@ -230,7 +236,12 @@ namespace EvtaTra
                 {
                     xzls = getFileLength(listFile[i].ftpFileAddr);
                     if (xzls != -1)
+                    {
                         fileLength += xzls;
+                        cs = 0;
+                    }
+                    else if (++cs == 3)
+                        throw new IOException("Get the size of '" + listFile[i].FileName + "' failed!");
                     else
                         i--;
                 }
@@ -245,6 +256,9 @@ namespace EvtaTra
                     sb.Append("[msg]: Begin to download files!\r\n");
                     for (int i = 0; i < listFile.Count; i++)
                     {
+                        //此处 cs 为当前文件已下载的次数，每个文件最多下载3次
+                        if (++cs > 3)
+                            throw new IOException("Download '" + listFile[i].FileName + "' failed!");
                         setFileSize(GetIni(SectionName, "fileSize_lb2", iniPath));
                         long wjdx = getFileLength(listFile[i].ftpFileAddr);
                         if (wjdx != -1)
@@ -256,6 +270,7 @@ namespace EvtaTra
                                 sb.Append("[msg]: Begin to download '" + listFile[i].localFileAddr + "'.!\r\n");
                                 if (FileIsRight(filepacketNameTemp2 + "\\" + listFile[i].FileName, listFile[i].FileName))
                                 {
+                                    cs = 0;
                                     dqls += wjdx;
                                     string str2106 = GetIni(SectionName, "loadCount_lb2", iniPath) + (i + 1) + "/" + listFile.Count;
                                     LoadFileSucc(dqls, getWjdx(dqls), str2106);
@@ -433,6 +448,7 @@ namespace EvtaTra
             {
                 setState(GetIni(SectionName, "state_lb3", iniPath));
                 sb.Append("[msg]: update error!\r\n");
+                isUpdating = false;
             }
         }
 
@@ -581,15 +597,20 @@ namespace EvtaTra
                     }
                     catch (Exception)
                     {
-                        break;
+                        throw;
                     }
                 }
                 outputStream.Close();
                 ftpStream.Close();
+                response.Close();
                 return true;
             }
             catch (Exception)
             {
+                if (outputStream != null)
+                    outputStream.Close();
+                if (ftpStream != null)
+                    ftpStream.Close();
                 return false;
             }
         }
@@ -863,6 +884,7 @@ namespace EvtaTra
                 reqFTP.Method = WebRequestMethods.Ftp.GetFileSize;
                 FtpWebResponse response = (FtpWebResponse)reqFTP.GetResponse();
                 long size = response.ContentLength;
+                response.Close();
                 return size;
             }
             catch

@@ -49,7 +49,11 @@ namespace EvtaTra.Tests
         {
             File.Delete(Path.Combine(FtpServer.Served, "update", "allVersions.txt"));
             using (Updater u = new Updater())
+            {
                 u.WaitState("State: The configuration files could not be downloaded!");
+                //下载失败后本地文件已关闭，不再被占用
+                File.Open(Path.Combine(Updater.Dir, "temp_ewji45ekd3fgjo32dffj1", "allVersions.txt"), FileMode.Open, FileAccess.ReadWrite, FileShare.None).Close();
+            }
         }
 
         [Fact]

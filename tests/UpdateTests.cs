@@ -71,6 +71,27 @@ namespace EvtaTra.Tests
             Assert.Equal("V1.0.0", Updater.Config("nowVersion"));
         }
 
+        [Theory]
+        [InlineData("fileOperate101.xml", null)]
+        [InlineData("content/a.txt", null)]
+        [InlineData("content/a.txt", "not what MD5.xml lists")]
+        public void AServedFileMissingOrWrongStopsTheUpdateWithAnError(string file, string content)
+        {
+            FtpServer.Serve("V1.0.1", "100,101", new[] { FtpServer.Entry("file", "a.txt", "update") }, "a.txt");
+            string served = Path.Combine(FtpServer.Served, "update", file);
+            if (content == null)
+                File.Delete(served);
+            else
+                File.WriteAllText(served, content);
+            using (Updater u = new Updater())
+            {
+                u.WaitState("State: A new version is available.");
+                u.Click("update");
+                u.WaitState("State: System error!");
+            }
+            Assert.Equal("V1.0.0", Updater.Config("nowVersion"));
+        }
+
         [Fact]
         public void YesOnTheQuestionStartsTheMainProgramAndCloses()
         {
