@@ -272,8 +272,7 @@ namespace EvtaTra
                                 {
                                     cs = 0;
                                     dqls += wjdx;
-                                    string str2106 = GetIni(SectionName, "loadCount_lb2", iniPath) + (i + 1) + "/" + listFile.Count;
-                                    LoadFileSucc(dqls, getWjdx(dqls), str2106);
+                                    LoadFileSucc(dqls, getWjdx(dqls), GetIni(SectionName, "loadCount_lb2", iniPath) + (i + 1) + "/" + listFile.Count);
                                     sb.Append("[msg]: Download '" + listFile[i].localFileAddr + "' successfully!\r\n");
                                 }
                                 else
