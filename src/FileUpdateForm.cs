@@ -366,9 +366,9 @@ namespace EvtaTra
                             {
                                 sb.Append("[msg]: Begin to update 'UpdaterConfig.xml'!\r\n");
                                 XmlDocument xdd = new XmlDocument();
-                                xdd.Load(Application.StartupPath + "\\UpdaterConfig.xml");
+                                xdd.Load(Application.StartupPath + "\\" + xmlName);
                                 xdd.GetElementsByTagName("nowVersion")[0].InnerText = zxbbh;
-                                xdd.Save(Application.StartupPath + "\\UpdaterConfig.xml");
+                                xdd.Save(Application.StartupPath + "\\" + xmlName);
                                 sb.Append("[msg]: Update 'UpdaterConfig.xml' successfully!\r\n");
                                 sb.Append("[msg]: Update successfully!\r\n");
                             }
