@@ -99,28 +99,21 @@ namespace EvtaTra
         /// </summary>
         private void backupFile()
         {
-            try
+            filepacketNameTemp3 = Application.StartupPath + "\\" + tempFileName3;
+            if (!Directory.Exists(filepacketNameTemp3))
+                Directory.CreateDirectory(filepacketNameTemp3);
+            //备份配置文件
+            foreach (FileAddr fa in listFile)
             {
-                filepacketNameTemp3 = Application.StartupPath + "\\" + tempFileName3;
-                if (!Directory.Exists(filepacketNameTemp3))
-                    Directory.CreateDirectory(filepacketNameTemp3);
-                //备份配置文件
-                foreach (FileAddr fa in listFile)
+                if (!File.Exists(Application.StartupPath + "\\" + fa.FileName))
+                    alFileNoExist.Add(fa.FileName);
+                if (File.Exists(Application.StartupPath + "\\" + fa.FileName))
                 {
-                    if (!File.Exists(Application.StartupPath + "\\" + fa.FileName))
-                        alFileNoExist.Add(fa.FileName);
-                    if (File.Exists(Application.StartupPath + "\\" + fa.FileName))
-                    {
-                        if (fa.FileName.IndexOf("\\") > -1)
-                            if (!Directory.Exists(filepacketNameTemp3 + "\\" + fa.FileName.Substring(0, fa.FileName.LastIndexOf("\\"))))
-                                Directory.CreateDirectory(filepacketNameTemp3 + "\\" + fa.FileName.Substring(0, fa.FileName.LastIndexOf("\\")));
-                        File.Copy(Application.StartupPath + "\\" + fa.FileName, filepacketNameTemp3 + "\\" + fa.FileName, true);
-                    }
+                    if (fa.FileName.IndexOf("\\") > -1)
+                        if (!Directory.Exists(filepacketNameTemp3 + "\\" + fa.FileName.Substring(0, fa.FileName.LastIndexOf("\\"))))
+                            Directory.CreateDirectory(filepacketNameTemp3 + "\\" + fa.FileName.Substring(0, fa.FileName.LastIndexOf("\\")));
+                    File.Copy(Application.StartupPath + "\\" + fa.FileName, filepacketNameTemp3 + "\\" + fa.FileName, true);
                 }
-            }
-            catch (Exception)
-            {
-                throw;
             }
         }
 
@@ -589,15 +582,8 @@ namespace EvtaTra
                 int readCount = ftpStream.Read(buffer, 0, bufferSize);
                 while (readCount > 0)
                 {
-                    try
-                    {
-                        outputStream.Write(buffer, 0, readCount);
-                        readCount = ftpStream.Read(buffer, 0, bufferSize);
-                    }
-                    catch (Exception)
-                    {
-                        throw;
-                    }
+                    outputStream.Write(buffer, 0, readCount);
+                    readCount = ftpStream.Read(buffer, 0, bufferSize);
                 }
                 outputStream.Close();
                 ftpStream.Close();
