@@ -244,7 +244,7 @@ namespace EvtaTra
                 {
                     string str1 = GetIni(SectionName, "totalSize_lb2", iniPath) + getWjdx(fileLength);
                     string str2 = GetIni(SectionName, "loadCount_lb2", iniPath) + 0 + "/" + listFile.Count;
-                    GetFileLenAndCount(str1, str2);
+                    SetFileLenAndCount(str1, str2);
                     setState(GetIni(SectionName, "state_lb14", iniPath));
                     sb.Append("[msg]: Begin to download files!\r\n");
                     for (int i = 0; i < listFile.Count; i++)
@@ -646,7 +646,7 @@ namespace EvtaTra
                                             strLine = streamReader.ReadLine();
                                             if (strLine != null)
                                             {
-                                                getZxbbh(GetIni(SectionName, "newVer_lb2", iniPath) + strLine);
+                                                updateZxbbh(GetIni(SectionName, "newVer_lb2", iniPath) + strLine);
                                                 zxbbh = strLine;
                                             }
                                         }
@@ -840,11 +840,11 @@ namespace EvtaTra
         private delegate void TwoStrings(string str1, string str2);
         /// <param name="str1">文件总大小</param>
         /// <param name="str2">已下载文件个数</param>
-        public void GetFileLenAndCount(string str1, string str2)
+        public void SetFileLenAndCount(string str1, string str2)
         {
             if (this.InvokeRequired)
             {
-                TwoStrings d = new TwoStrings(GetFileLenAndCount);
+                TwoStrings d = new TwoStrings(SetFileLenAndCount);
                 this.Invoke(d, new object[] { str1, str2 });
             }
             else
@@ -1010,13 +1010,13 @@ namespace EvtaTra
 
         private delegate void OneString(string str);
         /// <summary>
-        /// 获取指定最新的版本号，升级用
+        /// 显示最新的版本号
         /// </summary>
-        public void getZxbbh(string str)
+        public void updateZxbbh(string str)
         {
             if (newversion.InvokeRequired)
             {
-                OneString d = new OneString(getZxbbh);
+                OneString d = new OneString(updateZxbbh);
                 this.Invoke(d, new object[] { str });
             }
             else
