@@ -1306,7 +1306,7 @@ namespace EvtaTra
             }
         }
 
-        private delegate void Eenabled(bool bl);
+        private delegate void OneBool(bool bl);
         /// <summary>
         /// 让查看按钮可用/不可用
         /// </summary>
@@ -1314,7 +1314,7 @@ namespace EvtaTra
         {
             if (view.InvokeRequired)
             {
-                Eenabled d = new Eenabled(SetChakanBut);
+                OneBool d = new OneBool(SetChakanBut);
                 this.Invoke(d, new object[] { bl });
             }
             else
@@ -1362,7 +1362,7 @@ namespace EvtaTra
         {
             if (update.InvokeRequired)
             {
-                Eenabled d = new Eenabled(SetUpdateBut);
+                OneBool d = new OneBool(SetUpdateBut);
                 this.Invoke(d, new object[] { bl });
             }
             else
