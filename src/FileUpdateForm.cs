@@ -575,7 +575,6 @@ namespace EvtaTra
                     outputStream = new FileStream(adss, FileMode.Create);
                 }
                 FtpWebResponse response = (FtpWebResponse)ftpRequest.GetResponse();
-                long cl = outputStream.Length;
                 ftpStream = response.GetResponseStream();
                 int bufferSize = 1024;
                 byte[] buffer = new byte[bufferSize];
